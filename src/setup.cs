@@ -322,7 +322,10 @@ internal sealed class Setup : Form
     private static string ExtendedPath(string file)
     {
         // The \\?\ prefix lets the file APIs accept paths longer than MAX_PATH, but only for
-        // absolute paths, hence GetFullPath.
+        // absolute paths, hence GetFullPath. It applies only where the directory separator is \;
+        // elsewhere (Mono on Unix) it would turn an absolute path into a relative name, so the
+        // full path is returned as it is.
+        if (Path.DirectorySeparatorChar != '\\') return Path.GetFullPath(file);
         return @"\\?\" + Path.GetFullPath(file);
     }
 
