@@ -344,7 +344,7 @@ internal sealed class Setup : Form
         // volume, as Directory.Move requires.
         string staging = Path.Combine(versions, ".setup-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(staging);
-        bool animation = false;
+        bool created = false;
         bool complete = false;
         try
         {
@@ -403,7 +403,7 @@ internal sealed class Setup : Form
                     Directory.Move(app, destination);
                     // Records that this run created the version folder, so only this run's folder
                     // is removed on failure.
-                    animation = true;
+                    created = true;
                 }
             }
             // Rechecked on both paths, so an existing version folder written for a different
@@ -465,7 +465,7 @@ internal sealed class Setup : Form
             // Staging is always removed. The version folder is removed only if this run created it
             // and did not finish.
             if (Directory.Exists(staging)) Directory.Delete(ExtendedPath(staging), true);
-            if (!complete && animation && Directory.Exists(destination))
+            if (!complete && created && Directory.Exists(destination))
                 Directory.Delete(ExtendedPath(destination), true);
         }
     }
