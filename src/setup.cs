@@ -319,14 +319,14 @@ internal sealed class Setup : Form
         }
     }
 
-    private static string ExtendedPath(string file)
+    private static string ExtendedPath(string path)
     {
         // The \\?\ prefix lets the file APIs accept paths longer than MAX_PATH, but only for
         // absolute paths, hence GetFullPath. It applies only where the directory separator is \;
         // elsewhere (Mono on Unix) it would turn an absolute path into a relative name, so the
         // full path is returned as it is.
-        if (Path.DirectorySeparatorChar != '\\') return Path.GetFullPath(file);
-        return @"\\?\" + Path.GetFullPath(file);
+        if (Path.DirectorySeparatorChar != '\\') return Path.GetFullPath(path);
+        return @"\\?\" + Path.GetFullPath(path);
     }
 
     private static async Task InstallAsync(Action<int, string> report, CancellationToken token,
