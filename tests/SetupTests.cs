@@ -1,5 +1,5 @@
 /*
- * Tests of the installer's jobs and the rules they rest on, through Setup's own private static
+ * Tests of the installer's starts and the rules they rest on, through Setup's own private static
  * members (the class is internal and the program has no other surface, so they are reached by
  * reflection). They share LOCALAPPDATA and the working directory, so they stay in one class,
  * which xunit runs one test at a time; each test has its own temporary folder.
